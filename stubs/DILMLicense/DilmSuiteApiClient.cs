@@ -43,6 +43,113 @@ namespace DILMLicense
             });
         }
 
+        /// <summary>
+        /// releases.json: the newest release of the product above the caller's version in the
+        /// registration's channel (its saved preference, else the default channel), with its
+        /// version parts filled in; null when there is none.
+        /// </summary>
+        public static Task<JObject> GetLatestReleaseAsync(string productName, string versionString, Guid registrationGuid)
+        {
+            return Task.Run(() =>
+            {
+                Version current = Version.Parse(versionString);
+                string channel = channelOf(registrationGuid);
+                JObject newest = null;
+                Version newestVersion = current;
+                foreach (JObject release in read("releases.json"))
+                {
+                    Version version = Version.Parse((string)release["VersionString"]);
+                    string releaseChannel = (string)release["UpdateChannel"];
+                    if (isForProduct(release, productName) && version > newestVersion &&
+                        (string.IsNullOrEmpty(releaseChannel) || string.Equals(releaseChannel, channel, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        newest = release;
+                        newestVersion = version;
+                    }
+                }
+                if (newest != null)
+                {
+                    newest["MajorVersion"] = newestVersion.Major;
+                    newest["MinorVersion"] = newestVersion.Minor;
+                    newest["BuildVersion"] = Math.Max(newestVersion.Build, 0);
+                    newest["RevisionVersion"] = Math.Max(newestVersion.Revision, 0);
+                }
+                return newest;
+            });
+        }
+
+        /// <summary>channels.json, as written.</summary>
+        public static Task<JArray> GetUpdateChannelsAsync()
+        {
+            return Task.Run(() => read("channels.json"));
+        }
+
+        /// <summary>preferences.json: the registration's saved preference, or null.</summary>
+        public static Task<JObject> GetUpdatePreferenceAsync(Guid registrationGuid)
+        {
+            return Task.Run(() => preferenceOf(registrationGuid));
+        }
+
+        /// <summary>Replaces the registration's preference, giving a new one the next id.</summary>
+        public static Task<bool> SaveUpdatePreferenceAsync(JObject preference)
+        {
+            return Task.Run(() =>
+            {
+                lock (_writeLock)
+                {
+                    JArray preferences = read("preferences.json");
+                    JToken old = preferences.FirstOrDefault(p => sameGuid(p, (Guid)preference["ProductRegistrationGuid"]));
+                    if ((int)preference["UpdatePreferenceId"] == 0)
+                        preference["UpdatePreferenceId"] = old != null ? (int)old["UpdatePreferenceId"]
+                            : preferences.Select(p => (int)p["UpdatePreferenceId"]).DefaultIfEmpty(0).Max() + 1;
+                    old?.Remove();
+                    preferences.Add(preference);
+                    write("preferences.json", preferences);
+                    return true;
+                }
+            });
+        }
+
+        /// <summary>Appends one entry to history.json, stamped with the time it was recorded.</summary>
+        public static Task RecordUpdateHistoryAsync(JObject entry)
+        {
+            return Task.Run(() =>
+            {
+                lock (_writeLock)
+                {
+                    JArray history = read("history.json");
+                    entry["RecordedAt"] = DateTimeOffset.Now;
+                    history.Add(entry);
+                    write("history.json", history);
+                }
+            });
+        }
+
+        private static readonly object _writeLock = new object();
+
+        private static string channelOf(Guid registrationGuid)
+        {
+            JObject preference = preferenceOf(registrationGuid);
+            if (preference != null)
+                return (string)preference["ChannelName"];
+            return (string)read("channels.json").FirstOrDefault(c => (bool?)c["IsDefault"] == true)?["ChannelName"];
+        }
+
+        private static JObject preferenceOf(Guid registrationGuid)
+        {
+            return (JObject)read("preferences.json").FirstOrDefault(p => sameGuid(p, registrationGuid));
+        }
+
+        private static bool sameGuid(JToken preference, Guid registrationGuid)
+        {
+            return (Guid)preference["ProductRegistrationGuid"] == registrationGuid;
+        }
+
+        private static void write(string fileName, JArray items)
+        {
+            File.WriteAllText(Path.Combine(_dataFolder, fileName), items.ToString());
+        }
+
         private static bool isForProduct(JToken item, string productName)
         {
             string product = (string)item["ProductName"];

@@ -2,7 +2,7 @@ using System;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using QuaroRix.Models;
-using GARBEBEXLicense.Services;
+using DILMLicense;
 using QuaroRix.Utilities;
 
 namespace QuaroRix.Services
