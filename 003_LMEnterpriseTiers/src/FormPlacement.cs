@@ -17,7 +17,7 @@ namespace LMEnterpriseTiers
 
         private static string storePath
         {
-            get { return Path.Combine(GARBEBEXConnectConfig.StorageFolder, fileName); }
+            get { return Path.Combine(DILMConnectConfig.StorageFolder, fileName); }
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace LMEnterpriseTiers
                 {
                     lines.Add(string.Join("|", entry));
                 }
-                Directory.CreateDirectory(GARBEBEXConnectConfig.StorageFolder);
+                Directory.CreateDirectory(DILMConnectConfig.StorageFolder);
                 File.WriteAllText(storePath, string.Join("\n", lines));
             }
             catch (Exception)

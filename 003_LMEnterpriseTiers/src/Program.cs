@@ -15,7 +15,7 @@ namespace LMEnterpriseTiers
             Application.SetCompatibleTextRenderingDefault(false);
             // Must run before the first form is created, since FormPlacement reads its store
             // folder from this configuration.
-            GARBEBEXConnectConfig.Initialize("LM Enterprise Tiers");
+            DILMConnectConfig.Initialize("LM Enterprise Tiers");
             Application.Run(new frmMain());
         }
     }

@@ -812,7 +812,7 @@ namespace LMEnterpriseTiers
                 var result = await updateChecker.CheckNowAsync();
                 // Order matters: "no update" gets its own message first, an available update opens
                 // the dialog, and a failure shows the error. Any other status shows nothing.
-                if (result.Status == QuaroRix.Models.UpdateCheckStatus.NoUpdateAvailable)
+                if (result.Status == QuaroRix.Models.UpdateCheckStatus.UpToDate)
                 {
                     MessageBox.Show(
                         string.Format("You are running the latest version ({0}).", Application.ProductVersion),
@@ -850,7 +850,7 @@ namespace LMEnterpriseTiers
                 notificationChecker.NotificationsChecked += NotificationChecker_NotificationsChecked;
                 notificationChecker.NewNotificationsAvailable += NotificationChecker_NewNotifications;
                 notificationChecker.CheckError += NotificationChecker_CheckError;
-                notificationChecker.Start(immediateCheck: true);
+                notificationChecker.Start(checkImmediately: true);
             }
             catch (Exception)
             {
