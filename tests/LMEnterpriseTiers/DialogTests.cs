@@ -78,6 +78,29 @@ namespace Tests.LMEnterpriseTiers
         }
 
         [Fact]
+        public void The_tier_connection_needs_a_server_asks_no_password_and_writes_back_onto_the_tier()
+        {
+            var tier = new ConnectionTier { ServerName = "sql01", AuthMode = AuthMode.SqlAuth, UserName = "app" };
+            using (var dialog = new frmTierConnection(tier, new AdvancedConnectionSettings()))
+            {
+                dialog.Show();
+                Assert.True(Find<TextBox>(dialog, "tbUserName").Visible);
+                Assert.False(Find<TextBox>(dialog, "tbPassword").Visible);
+                var server = Find<ComboBox>(dialog, "cbServerName");
+                server.Text = " ";
+                Click(dialog, "btnOK");
+                Assert.Equal(DialogResult.None, dialog.DialogResult);
+                Assert.Equal("sql01", tier.ServerName);
+
+                server.Text = "sql02";
+                Find<TextBox>(dialog, "tbDatabase").Text = "Sales";
+                Click(dialog, "btnOK");
+                Assert.Equal(DialogResult.OK, dialog.DialogResult);
+                Assert.Equal(("sql02", "Sales", AuthMode.SqlAuth, "app"), (tier.ServerName, tier.InitialCatalog, tier.AuthMode, tier.UserName));
+            }
+        }
+
+        [Fact]
         public void The_password_prompt_keeps_the_password_for_the_session_only_when_asked_to()
         {
             var settings = new TierMapSettings { Server = "sql01", AuthMode = AuthMode.EntraServicePrincipal, UserName = "app" };
