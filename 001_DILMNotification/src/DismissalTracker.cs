@@ -11,7 +11,7 @@ namespace DILMNotification
     /// <summary>
     /// Stores per-user read and dismissed keys in two DPAPI-encrypted JSON files. Each set loads
     /// lazily once and then lives in memory; every change that alters a set rewrites its whole
-    /// file.
+    /// file, unless that file was there but could not be read.
     /// </summary>
     public static class DismissalTracker
     {
@@ -37,6 +37,9 @@ namespace DILMNotification
         private static readonly object _lock = new object();
         private static HashSet<string> _dismissedKeys;
         private static HashSet<string> _readKeys;
+        // Set when a file exists but could not be read, so this session does not save over it.
+        private static bool _dismissedUnreadable;
+        private static bool _readUnreadable;
     
         #region Read/Unread Tracking
     
@@ -154,6 +157,7 @@ namespace DILMNotification
                 // This replaces the set without loading it first; it also acts as the first load,
                 // and it overwrites the file even if the file was never read.
                 _readKeys = new HashSet<string>();
+                _readUnreadable = false;
                 SaveRead();
             }
         }
@@ -247,6 +251,7 @@ namespace DILMNotification
             lock (_lock)
             {
                 _dismissedKeys = new HashSet<string>();
+                _dismissedUnreadable = false;
                 Save();
             }
         }
@@ -346,6 +351,11 @@ namespace DILMNotification
             {
                 return new HashSet<string>();
             }
+            catch (IOException)
+            {
+                _dismissedUnreadable = true;
+                return new HashSet<string>();
+            }
             catch (Exception)
             {
                 return new HashSet<string>();
@@ -354,6 +364,8 @@ namespace DILMNotification
     
         private static void Save()
         {
+            if (_dismissedUnreadable)
+                return;
             try
             {
                 EnsureStorageFolder();
@@ -418,6 +430,11 @@ namespace DILMNotification
             {
                 return new HashSet<string>();
             }
+            catch (IOException)
+            {
+                _readUnreadable = true;
+                return new HashSet<string>();
+            }
             catch (Exception)
             {
                 return new HashSet<string>();
@@ -426,6 +443,8 @@ namespace DILMNotification
     
         private static void SaveRead()
         {
+            if (_readUnreadable)
+                return;
             try
             {
                 EnsureStorageFolder();

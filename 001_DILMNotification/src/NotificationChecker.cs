@@ -200,9 +200,10 @@ namespace DILMNotification
             {
                 if (_lastActiveNotifications != null)
                 {
-                    // A null notification still throws here on NotificationId, after Dismiss has
-                    // already ignored it.
-                    _lastActiveNotifications.RemoveAll(n => n.NotificationId == notification.NotificationId);
+                    // Replaced, not changed, like the list a check stores, so a copy already
+                    // handed to a caller or an event keeps its contents. A null notification
+                    // still throws here on NotificationId, after Dismiss has already ignored it.
+                    _lastActiveNotifications = _lastActiveNotifications.FindAll(n => n.NotificationId != notification.NotificationId);
                 }
             }
         }

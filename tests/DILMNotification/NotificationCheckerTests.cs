@@ -42,6 +42,23 @@ namespace Tests.DILMNotification
         }
 
         [Fact]
+        public async Task Dismissing_leaves_the_lists_already_handed_out_as_they_were()
+        {
+            TestData.RestartDismissalTracker(TestData.NewFolder());
+            TestData.ServeApi(("notifications.json", "[" + Notice(1, "Tiers", "One") + "," + Notice(2, "Tiers", "Two") + "]"));
+            var checker = new NotificationChecker("Tiers", "1.0.0.0", Guid.Empty);
+            NotificationEventArgs raised = null;
+            checker.NotificationsChecked += (s, e) => raised = e;
+            await checker.CheckNowAsync();
+
+            foreach (Notification notice in checker.LastActiveNotifications)
+                checker.DismissNotification(notice);
+
+            Assert.Empty(checker.LastActiveNotifications);
+            Assert.Equal(new[] { 2, 1 }, raised.ActiveNotifications.Select(n => n.NotificationId));
+        }
+
+        [Fact]
         public async Task Check_with_no_notices_file_is_NoNotifications()
         {
             TestData.ServeApi();
