@@ -1,12 +1,17 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using QuaroRix;
 using QuaroRix.Models;
 using QuaroRix.Services;
+using QuaroRix.UI;
 using Xunit;
 
 namespace Tests.QuaroRix
@@ -95,6 +100,49 @@ namespace Tests.QuaroRix
                 Assert.False(result.Success);
             }
             Assert.False(File.Exists(Path.Combine(_folder, "setup.zip")));
+        }
+
+        [Fact]
+        public void A_mandatory_update_whose_installer_is_blocked_must_be_downloaded_again()
+        {
+            string history = Path.Combine(TestData.ServeApi(), "history.json");
+            // Mono's WinForms sends every await back to one control, made on the first thread that
+            // showed a form; this test may run on another, so that control is made here.
+            var here = new Control();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, here);
+            here.CreateControl();
+            var info = new UpdateInfo { DownloadUrl = _url + "setup.msi", FileName = "setup.msi", Sha256Hash = Sha256(), VersionString = "1.2.0.0", IsMandatory = true };
+            using (var form = new UpdateAvailableForm(info, "1.1.0.0", Guid.Empty))
+            {
+                var closeMessages = new System.Windows.Forms.Timer { Interval = 50 };
+                closeMessages.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
+                closeMessages.Start();
+                form.Show();
+                var button = (Button)form.Controls.Find("btnDownloadInstall", true).Single();
+                button.PerformClick();
+                // The form leaves its downloading state only after it has recorded the download.
+                var downloading = typeof(UpdateAvailableForm).GetField("_downloading", BindingFlags.NonPublic | BindingFlags.Instance);
+                Pump(() => button.Text == "Install Now" && !(bool)downloading.GetValue(form));
+                // Mono cannot verify the Authenticode signature, so the installer is blocked.
+                button.PerformClick();
+                Pump(() => File.Exists(history) && File.ReadAllText(history).Contains("failed"));
+                form.Close();
+                closeMessages.Stop();
+
+                Assert.False(File.Exists(Path.Combine(_folder, "setup.msi")));
+                Assert.Equal("Download && Install", button.Text);
+                Assert.True(form.Visible);
+            }
+        }
+
+        private static void Pump(Func<bool> done)
+        {
+            DateTime deadline = DateTime.Now.AddSeconds(10);
+            while (!done() && DateTime.Now < deadline)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
         }
 
         public void Dispose()

@@ -209,7 +209,7 @@ namespace QuaroRix.UI
             // Later stays disabled for mandatory updates even after a failure.
             btnRemindLater.Enabled = !_updateInfo.IsMandatory;
             progressBar.Visible = false;
-            lblProgress.Visible = false;
+            // The progress label stays visible: it shows why the download ended.
         }
 
         /// <summary>
@@ -246,6 +246,12 @@ namespace QuaroRix.UI
                     // error text.
                     if (installResult.Untrusted)
                     {
+                        // The installer has deleted the file, so the next click downloads it
+                        // again, and a mandatory form stays open until an install starts.
+                        _downloadedFilePath = null;
+                        ResetDownloadUI();
+                        lblProgress.Visible = false;
+
                         var signatureText = installResult.Signature != null && !string.IsNullOrEmpty(installResult.Signature.SubjectName)
                             ? "\n\nThe file is signed by:\n" + installResult.Signature.SubjectName
                             : string.Empty;

@@ -129,6 +129,9 @@ namespace QuaroRix.UI
             }
             catch (Exception ex)
             {
+                // A preference that failed to load part-way is dropped, so Save cannot write the
+                // form's defaults over it.
+                _preference = null;
                 MessageBox.Show($"Failed to load settings: {ex.Message}", "Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
