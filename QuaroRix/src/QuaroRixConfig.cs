@@ -58,10 +58,8 @@ namespace QuaroRix
                 // The default is rebuilt on every read from the current ApplicationName, so it
                 // follows a later rename. For example, "QuaroRix" gives
                 // LocalAppData\QuaroRix\Updates. The folder is not created here.
-                string defaultFolder = System.IO.Path.Combine(
+                return System.IO.Path.Combine(
                     localAppData, _applicationName, "Updates");
-
-                return defaultFolder;
             }
             set
             {

@@ -1,9 +1,5 @@
 using System;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using QuaroRix.Models;
-using DILMLicense;
-using QuaroRix.Utilities;
 
 namespace QuaroRix.Services
 {

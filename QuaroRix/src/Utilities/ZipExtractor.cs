@@ -39,10 +39,9 @@ namespace QuaroRix.Utilities
                     // instead.
                     if (!entry.IsFile) continue;
 
-                    string entryPath = entry.Name;
                     // An absolute entry name makes Path.Combine return that name unchanged, and
                     // the check below then drops it.
-                    string fullPath = Path.Combine(extractPath, entryPath);
+                    string fullPath = Path.Combine(extractPath, entry.Name);
 
                     // Skip entries that would land outside the extraction folder.
                     if (!Path.GetFullPath(fullPath).StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
@@ -73,8 +72,7 @@ namespace QuaroRix.Utilities
         public static bool IsZipFile(string filePath)
         {
             if (string.IsNullOrEmpty(filePath)) return false;
-            string ext = Path.GetExtension(filePath);
-            return ext.Equals(".zip", StringComparison.OrdinalIgnoreCase);
+            return Path.GetExtension(filePath).Equals(".zip", StringComparison.OrdinalIgnoreCase);
         }
     }
 }
