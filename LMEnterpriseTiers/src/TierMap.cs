@@ -24,7 +24,7 @@ namespace LMEnterpriseTiers
 
         // -- Idempotent DDL ---------------------------------------------------
 
-        private const string ddlSchemaAndTables = @"
+        private const string ddlSchema = @"
 IF NOT EXISTS (SELECT 1 FROM sys.schemas WHERE name = 'lm')
     EXEC('CREATE SCHEMA lm');
 ";
@@ -284,8 +284,8 @@ IF NOT EXISTS (SELECT 1 FROM lm.schemaVersion WHERE versionNumber = @versionNumb
             };
 
             string initialCatalog = (tier.InitialCatalog ?? "").Trim();
-            // Unlike the settings path, the tier path also skips the default keyword explicitly,
-            // so "default" stored in the column targets the login's default database.
+            // As on the settings path, the reserved default keyword stored in the column leaves the
+            // catalog unset, so the login's default database is used.
             if (initialCatalog != "" && !DILMConnectConfig.isDefaultDatabase(initialCatalog))
                 builder.InitialCatalog = initialCatalog;
 
@@ -405,7 +405,7 @@ IF NOT EXISTS (SELECT 1 FROM lm.schemaVersion WHERE versionNumber = @versionNumb
                 // Order matters: the schema must exist before either table, and the 1.1 column
                 // upgrade must follow the table creation so a fresh database gets the full table
                 // and a 1.0 one gets the added column.
-                string[] ddlStatements = { ddlSchemaAndTables, ddlConnectionTier, ddlConnectionTierUpgrade_1_1, ddlSchemaVersion };
+                string[] ddlStatements = { ddlSchema, ddlConnectionTier, ddlConnectionTierUpgrade_1_1, ddlSchemaVersion };
                 foreach (string ddl in ddlStatements)
                 {
                     using (var cmd = new SqlCommand(ddl, connection))
@@ -501,7 +501,7 @@ ORDER BY tierLabel;";
                 {
                     while (await reader.ReadAsync())
                     {
-                        var cs = new ConnectionTier
+                        tiers.Add(new ConnectionTier
                         {
                             ConnectionTierId         = reader.GetInt32(0),
                             TierLabel                = reader.GetString(1),
@@ -514,8 +514,7 @@ ORDER BY tierLabel;";
                             Description              = reader.IsDBNull(8) ? "" : reader.GetString(8),
                             ConnectionString         = hasConnectionString && !reader.IsDBNull(9)
                                                        ? reader.GetString(9) : ""
-                        };
-                        tiers.Add(cs);
+                        });
                     }
                 }
             }
@@ -610,8 +609,7 @@ SELECT @connectionTierId;");
 
                     // An update whose id matches no row still returns the passed id through SELECT
                     // @connectionTierId, so a missing row is not reported.
-                    int savedId = (int)await cmd.ExecuteScalarAsync();
-                    tier.ConnectionTierId = savedId;
+                    tier.ConnectionTierId = (int)await cmd.ExecuteScalarAsync();
                 }
             }
         }

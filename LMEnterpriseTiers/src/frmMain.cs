@@ -268,8 +268,8 @@ namespace LMEnterpriseTiers
                 {
                     // Find searches nested controls by name. If the setup form's control is
                     // renamed, focus silently stays wherever the dialog puts it.
-                    Control[] f = dialog.Controls.Find("cbServerName", true);
-                    if (f.Length > 0) f[0].Focus();
+                    Control[] found = dialog.Controls.Find("cbServerName", true);
+                    if (found.Length > 0) found[0].Focus();
                 };
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     reloadTiers();
